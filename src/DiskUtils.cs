@@ -208,7 +208,7 @@ namespace diskmgmt
         /// </summary>
         public static int GetDiskNumberByDriverLetter(char driverLetter)
         {
-            MSFT_PartitionToVolume.PARTITIONTOVOLUMECollection col = MSFT_PartitionToVolume.GetInstances();
+            MSFT_PartitionToVolume.PartitionToVolumeCollection col = MSFT_PartitionToVolume.GetInstances();
             foreach (MSFT_PartitionToVolume item in col)
             {
                 MSFT_Volume vol = new MSFT_Volume(item.Volume);

@@ -265,12 +265,11 @@ namespace diskmgmt
             {
                 if (part.Size > argDesiredSizeInBytes)
                 {
-                    // Resize is given the difference between the current and desired size. For
-                    // example, 500 GiB shrunk to 300 GiB passes 200 GiB. No call is made unless
-                    // the partition is larger than the desired size.
-                    UInt64 sizeChange = part.Size - argDesiredSizeInBytes;
+                    // Resize is given the desired size. For example, 500 GiB shrunk to 300 GiB
+                    // passes 300 GiB. No call is made unless the partition is larger than the
+                    // desired size.
                     ManagementBaseObject outParams = null;
-                    UInt32 ret = part.Resize(sizeChange, ref outParams);
+                    UInt32 ret = part.Resize(argDesiredSizeInBytes, ref outParams);
 
                     return ret == 0 ? true : false;
                 }
@@ -433,9 +432,9 @@ namespace diskmgmt
                 // With no later partition, the gap runs to the disk size. Null is returned when
                 // the partition is not found, or when neither a next partition nor the disk size
                 // was read.
-                if (DiskSize >= (endPosOfPartition - 1))
+                if (DiskSize >= endPosOfPartition)
                 {
-                    ret = DiskSize - endPosOfPartition + 1;
+                    ret = DiskSize - endPosOfPartition;
                 }
                 else
                 {

@@ -63,10 +63,6 @@ namespace Microsoft.WMI.Storage
             inParams["UseLargeFRS"] = UseLargeFRS;
             inParams["IsDAX"] = IsDAX;
             ManagementBaseObject outParams = this._lateBoundObject.InvokeMethod("Format", inParams, null);
-            if (outParams["CreatedStorageJob"] != null)
-            {
-                CreatedStorageJob = new ManagementPath((string)outParams["CreatedStorageJob"]);
-            }
             FormattedVolume = outParams["FormattedVolume"] as ManagementBaseObject;
             ExtendedStatus = outParams["ExtendedStatus"] as ManagementBaseObject;
             return Convert.ToUInt32(outParams["ReturnValue"]);

@@ -2,6 +2,7 @@
 // the JSON store that the environment variable WMI_STORE names (see WmiStore.cs).
 using System.Collections;
 using System.Collections.Generic;
+using System.Text.Json.Nodes;
 
 namespace System.Management
 {
@@ -195,7 +196,7 @@ namespace System.Management
         {
             WmiStore store = WmiStore.Load();
             List<ManagementBaseObject> instances = new List<ManagementBaseObject>();
-            foreach (Text.Json.Nodes.JsonObject instance in store.OfClass(this._className))
+            foreach (JsonObject instance in store.OfClass(this._className))
             {
                 instances.Add(new ManagementObject(new ManagementPath(WmiStore.PathOf(instance)), store.Read(instance)));
             }

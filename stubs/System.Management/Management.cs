@@ -52,11 +52,18 @@ namespace System.Management
         {
             get
             {
-                string relative = this.Path ?? string.Empty;
-                relative = relative.Substring(relative.IndexOf(':') + 1);
-                int keyStart = relative.IndexOf('.');
-                return keyStart < 0 ? relative : relative.Substring(0, keyStart);
+                string classPath = ClassPathOf(this.Path ?? string.Empty);
+                return classPath.Substring(classPath.IndexOf(':') + 1);
             }
+        }
+
+        /// <summary>
+        /// The path without its keys: the namespace and the class.
+        /// </summary>
+        internal static string ClassPathOf(string path)
+        {
+            int keyStart = path.IndexOf('.', path.IndexOf(':') + 1);
+            return keyStart < 0 ? path : path.Substring(0, keyStart);
         }
 
         public override string ToString()
@@ -131,7 +138,7 @@ namespace System.Management
         }
 
         internal ManagementObject(ManagementPath path, Dictionary<string, object> properties)
-            : base(ClassPathOf(path.Path), properties)
+            : base(ManagementPath.ClassPathOf(path.Path), properties)
         {
             this._path = path;
         }
@@ -170,12 +177,6 @@ namespace System.Management
         public override string ToString()
         {
             return this._path.Path;
-        }
-
-        private static string ClassPathOf(string path)
-        {
-            int keyStart = path.IndexOf('.', path.IndexOf(':') + 1);
-            return keyStart < 0 ? path : path.Substring(0, keyStart);
         }
 
         private ManagementPath _path;

@@ -86,7 +86,7 @@ namespace System.Management
             };
             JsonObject next = partitions.FirstOrDefault(part => (ulong)part["Offset"] > offset);
             store.Instances.Insert(next == null ? store.Instances.Count : store.Instances.IndexOf(next), partition);
-            store.Instances.Add(new JsonObject
+            JsonObject volume = new JsonObject
             {
                 ["__CLASS"] = "MSFT_Volume",
                 ["__PATH"] = string.Format("{0}MSFT_Volume.ObjectId=\"{1}\"", ns, volumeId),
@@ -96,13 +96,14 @@ namespace System.Management
                 ["FileSystemLabel"] = "",
                 ["Size"] = size,
                 ["SizeRemaining"] = 0UL
-            });
+            };
+            store.Instances.Add(volume);
             store.Instances.Add(new JsonObject
             {
                 ["__CLASS"] = "MSFT_PartitionToVolume",
                 ["__PATH"] = string.Format("{0}MSFT_PartitionToVolume.Partition=\"{1}\",Volume=\"{2}\"", ns, partitionId, volumeId),
                 ["Partition"] = (string)partition["__PATH"],
-                ["Volume"] = string.Format("{0}MSFT_Volume.ObjectId=\"{1}\"", ns, volumeId)
+                ["Volume"] = (string)volume["__PATH"]
             });
             Refresh(store, disk);
             outParams["CreatedPartition"] = new ManagementBaseObject(ns + "MSFT_Partition", store.Read(partition));

@@ -291,17 +291,19 @@ namespace diskmgmt
             this._model = argWin32DiskDriveObj.Model;
             this._size = argWin32DiskDriveObj.Size;
             this._numberOfPartitions = argWin32DiskDriveObj.Partitions;
-            // The SCSI bus number is cast straight to the bus type enum.
-            this._busType = this.ConvertBusTypeFromValue(argWin32DiskDriveObj.SCSIBus);
+            // The physical disk reports the bus type with the same numbers as the bus type enum.
+            this._busType = this.ConvertBusTypeFromValue(argPhysicalDiskObj.BusType);
             this._type = this.ConvertFromMediaType(argPhysicalDiskObj.MediaType);
-            // Serial is trimmed without a null check, unlike the MSFT_DISK path.
-            this._serialNumber = argWin32DiskDriveObj.SerialNumber.Trim();
+            this._serialNumber = argWin32DiskDriveObj.SerialNumber == null ? null : argWin32DiskDriveObj.SerialNumber.Trim();
             this._manufacturer = argWin32DiskDriveObj.Manufacturer;
-            // Each pass overwrites the previous value, so the result comes from the last partition
-            // enumerated.
+            // The sizes of this drive's own partitions are taken from the drive size.
+            this._unallocatedSizeInBytes = argWin32DiskDriveObj.Size;
             foreach (Win32_DiskPartition item in Win32_DiskPartition.GetInstances())
             {
-                this._unallocatedSizeInBytes = argWin32DiskDriveObj.Size - item.Size;
+                if (item.DiskIndex == argWin32DiskDriveObj.Index)
+                {
+                    this._unallocatedSizeInBytes -= item.Size;
+                }
             }
         }
 
@@ -359,8 +361,12 @@ namespace diskmgmt
         {
             try
             {
-                // An enum cast from an integer does not throw for out-of-range values, so the
-                // result can be an unnamed enum value.
+                // An enum cast from an integer does not throw for out-of-range values, so an
+                // unnamed value is sent to the catch.
+                if (!Enum.IsDefined(typeof(DiskBusType), (int)argBusTypeValue))
+                {
+                    throw new ArgumentOutOfRangeException("argBusTypeValue");
+                }
                 return (DiskBusType)argBusTypeValue;
             }
             catch

@@ -67,7 +67,7 @@ namespace diskmgmt
             string[] scripts = new string[] {
                 string.Format("SELECT DISK {0}", diskIndex),
                 string.Format("SELECT PARTITION {0}", partitionIndex),
-                string.Format("FORMAT FS={0} LABEL={1} {2}", fileSystem.ToString(), label, quickFormat ? "QUICK" : string.Empty)};
+                string.Format(@"FORMAT FS={0} LABEL=""{1}"" {2}", fileSystem.ToString(), label, quickFormat ? "QUICK" : string.Empty)};
 
             return await ExecuteDiskPartScript(scripts);
         }

@@ -188,9 +188,8 @@ namespace diskmgmt
                     LogWrapper.Logger.Info("System got a " + objPhysicalDiskItem.MediaType + ", which doesn't match any MSFT_DISK.");
                     foreach (Win32_Diskdrive win32DiskDriveItem in Win32_Diskdrive.GetInstances())
                     {
-                        // This fallback compares without upper-casing, so a lower-case Win32
-                        // serial will not match.
-                        if (win32DiskDriveItem.SerialNumber?.Trim() == stdSerialNumberWithoutSpace)
+                        // Serials are compared trimmed and upper-cased, as above.
+                        if (win32DiskDriveItem.SerialNumber?.Trim().ToUpper() == stdSerialNumberWithoutSpace)
                         {
                             T instance = (T)Activator.CreateInstance(typeof(T), win32DiskDriveItem, objPhysicalDiskItem);
                             lstInstance.Add(instance);

@@ -229,14 +229,14 @@ namespace diskmgmt
                 }
             }
 
-            // The main OS volume itself goes into neither list. Every other volume is sorted by
-            // whether it sits on the main OS disk.
+            // The main OS volume itself goes into neither list. Every other volume with a drive
+            // letter is sorted by whether it sits on the main OS disk.
             foreach (MSFT_PartitionToVolume pvol in ptvolCol)
             {
                 MSFT_Volume vol = new MSFT_Volume(pvol.Volume);
                 char driveletter = vol.DriveLetter;
-                //Don't check the Main OS drive itself
-                if (string.Compare(driveletter.ToString(), mainOSDriveLetter.ToString(), true) != 0)
+                //Don't check the Main OS drive itself, nor a volume with no drive letter
+                if (Char.IsLetter(driveletter) && string.Compare(driveletter.ToString(), mainOSDriveLetter.ToString(), true) != 0)
                 {
                     MSFT_PARTITION mart = new MSFT_PARTITION(pvol.Partition);
                     if (mainOSDiskIndex == mart.DiskNumber)
@@ -804,6 +804,7 @@ namespace diskmgmt
             if (mo == null)
             {
                 LogWrapper.Logger.Error(string.Format("Target disk (disk index = {0}) not found.", diskIndex));
+                return null;
             }
 
             if (argInitializeIfNotGpt)
@@ -825,10 +826,12 @@ namespace diskmgmt
                         if (s.Number == diskIndex)
                         {
                             ManagementBaseObject OutStatus = null;
-                            s.Initialize((ushort)2, ref OutStatus);   //Initialize type:2     "Specifies the partition style of the disk. The acceptable values for this parameter are: RAW, MBR, or GPT."
-                            isSuccess = true;
+                            isSuccess = s.Initialize((ushort)2, ref OutStatus) == 0;   //Initialize type:2     "Specifies the partition style of the disk. The acceptable values for this parameter are: RAW, MBR, or GPT."
 
-                            LogWrapper.Logger.Info("Disk was successfully initialized to GPT style.");
+                            if (isSuccess)
+                            {
+                                LogWrapper.Logger.Info("Disk was successfully initialized to GPT style.");
+                            }
                             // The disk object is fetched again after Initialize so that
                             // CreatePartition sees the new partition style.
                             mo = WMI.GetDisk((uint)diskIndex);
@@ -1031,8 +1034,8 @@ namespace diskmgmt
             MSFT_PARTITION.PARTITIONCollection parts = MSFT_PARTITION.GetInstances();
             foreach(MSFT_PARTITION part in parts)
             {
-                // Only basic data partitions are collected, including any with no letter assigned.
-                if(Utils.CompareGuids(part.GptType, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7"))
+                // Only basic data partitions with a drive letter are collected.
+                if(Utils.CompareGuids(part.GptType, "EBD0A0A2-B9E5-4433-87C0-68B6B72699C7") && Char.IsLetter(part.DriveLetter))
                 {
                     letters.Add(part.DriveLetter.ToString());
                 }

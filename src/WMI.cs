@@ -513,9 +513,8 @@ namespace diskmgmt {
 
                         if (IsValidDriveLetter(letter))
                         {
-                            // The bare letter is passed, not "X:". IsValidDriveLetter appends the
-                            // colon only for its own check.
-                            inParams["AccessPath"] = letter;
+                            // The service takes a drive letter access path as "X:".
+                            inParams["AccessPath"] = string.Format(@"{0}:", letter);
                         }
                         else
                         {

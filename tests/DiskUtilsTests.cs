@@ -34,6 +34,8 @@ namespace diskmgmt.Tests
             Assert.Equal("SATA SSD 512GB", win32.Model);
             Assert.Equal("S4X7NX0N700123", win32.SerialNumber);
             Assert.Equal(DiskType.SSD, win32.Type);
+            Assert.Equal(DiskBusType.SATA, win32.BusType);
+            Assert.Equal(512110190592 - 400 * GiB, win32.UnallocatedSizeInBytes);
 
             this.SetProperty("pd1", "SerialNumber", "");
             this.SetProperty("pd4", "MediaType", 5);

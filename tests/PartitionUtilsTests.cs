@@ -48,8 +48,11 @@ namespace diskmgmt.Tests
             PartitionUtils.GetLogicalDriveLayout("C:\\", out inMainOSDisk, out outsideMainOSDisk);
 
             Assert.Equal(new[] { "D:\\", "E:\\" }, outsideMainOSDisk);
-            Assert.Equal(2, inMainOSDisk.Count);
-            Assert.DoesNotContain("C:\\", inMainOSDisk);
+            Assert.Empty(inMainOSDisk);
+
+            this.SetProperty("disk0-vol4", "DriveLetter", "r");
+            PartitionUtils.GetLogicalDriveLayout("C:\\", out inMainOSDisk, out outsideMainOSDisk);
+            Assert.Equal(new[] { "R:\\" }, inMainOSDisk);
         }
 
         [Fact]

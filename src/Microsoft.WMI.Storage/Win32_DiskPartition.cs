@@ -21,6 +21,14 @@ namespace Microsoft.WMI.Storage
             this._lateBoundObject = argObject;
         }
 
+        public uint DiskIndex
+        {
+            get
+            {
+                return Convert.ToUInt32(this._lateBoundObject["DiskIndex"]);
+            }
+        }
+
         public ulong Size
         {
             get

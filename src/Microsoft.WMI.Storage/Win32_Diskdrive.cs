@@ -48,14 +48,6 @@ namespace Microsoft.WMI.Storage
             }
         }
 
-        public uint SCSIBus
-        {
-            get
-            {
-                return Convert.ToUInt32(this._lateBoundObject["SCSIBus"]);
-            }
-        }
-
         public string SerialNumber
         {
             get

@@ -214,14 +214,6 @@ namespace System.Management
             this._instances = instances;
         }
 
-        public int Count
-        {
-            get
-            {
-                return this._instances.Count;
-            }
-        }
-
         public IEnumerator<ManagementBaseObject> GetEnumerator()
         {
             return this._instances.GetEnumerator();

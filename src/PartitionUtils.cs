@@ -35,14 +35,14 @@ namespace diskmgmt
             //WARNING: MSFT_Partition provider's GetInstances() has an issue to handle external disks gracefully.
             //         It raises out of memory or invlaid query exceptions for some external/removable devices in
             //         WinXpePE OS.That's why it's was used an workround to exclude table name MSFT_Disks.
-            var mfindExternalDisk = new List<uint>();
+            var internalDiskNumbers = new List<uint>();
             if (excludeExternalDisks)
             {
                 //workaround -->
                 var diskOut = DiskUtils.GetDiskMOMap<Disk>();
                 for (var i = 0; i < diskOut.Count; i++)
                 {
-                    mfindExternalDisk.Add(diskOut[i].Number);
+                    internalDiskNumbers.Add(diskOut[i].Number);
                 }
             }
 
@@ -53,7 +53,7 @@ namespace diskmgmt
             {
                 // With excludeExternalDisks set, only partitions on disks listed by
                 // DiskUtils.GetDiskMOMap are kept.
-                if (excludeExternalDisks && !mfindExternalDisk.Contains(msftPart.DiskNumber))
+                if (excludeExternalDisks && !internalDiskNumbers.Contains(msftPart.DiskNumber))
                     continue;
                 var isBoot = msftPart.IsBoot;
                 var diskIndex = (int)msftPart.DiskNumber;
@@ -223,8 +223,8 @@ namespace diskmgmt
                 char driveletter = vol.DriveLetter;
                 if (string.Compare(driveletter.ToString(), mainOSDriveLetter.ToString(), true) == 0)
                 {
-                    MSFT_PARTITION mart = new MSFT_PARTITION(pvol.Partition);
-                    mainOSDiskIndex = mart.DiskNumber;
+                    MSFT_PARTITION part = new MSFT_PARTITION(pvol.Partition);
+                    mainOSDiskIndex = part.DiskNumber;
                     break;
                 }
             }
@@ -238,8 +238,8 @@ namespace diskmgmt
                 //Don't check the Main OS drive itself, nor a volume with no drive letter
                 if (Char.IsLetter(driveletter) && string.Compare(driveletter.ToString(), mainOSDriveLetter.ToString(), true) != 0)
                 {
-                    MSFT_PARTITION mart = new MSFT_PARTITION(pvol.Partition);
-                    if (mainOSDiskIndex == mart.DiskNumber)
+                    MSFT_PARTITION part = new MSFT_PARTITION(pvol.Partition);
+                    if (mainOSDiskIndex == part.DiskNumber)
                     {
                         //In Main OS disk
                         driveRootPathsInMainOSDisk.Add(driveletter.ToString().ToUpper() + ":\\");
@@ -456,9 +456,9 @@ namespace diskmgmt
         {
             MSFT_Volume retVolume = null;
 
-            MSFT_PartitionToVolume.PartitionToVolumeCollection PTPCol = MSFT_PartitionToVolume.GetInstances();
+            MSFT_PartitionToVolume.PartitionToVolumeCollection ptvolCol = MSFT_PartitionToVolume.GetInstances();
 
-            foreach (MSFT_PartitionToVolume ptol in PTPCol)
+            foreach (MSFT_PartitionToVolume ptol in ptvolCol)
             {
                 MSFT_PARTITION part = new MSFT_PARTITION(ptol.Partition);
                 if (part.DiskNumber == argDiskNumber)
@@ -786,12 +786,12 @@ namespace diskmgmt
             }
 
             // remove letters used by drives.
-            char usedledgeLetter = originalAlphabets.Except(DriveInfo.GetDrives().Select(d => d.Name.First())).FirstOrDefault();
-            if (!Char.IsLetter(usedledgeLetter))
+            char availableLetter = originalAlphabets.Except(DriveInfo.GetDrives().Select(d => d.Name.First())).FirstOrDefault();
+            if (!Char.IsLetter(availableLetter))
             {
                 return string.Empty;
             }
-            return usedledgeLetter.ToString();
+            return availableLetter.ToString();
         }
 
         /// <summary>

@@ -15,19 +15,19 @@ namespace diskmgmt {
         /// <summary>
         /// Session of Storage/msft wmi classes
         /// </summary>
-        private static ManagementScope MSFT_SCOPE = new ManagementScope(MSFT_NAMESAPCE);
+        private static ManagementScope MSFT_SCOPE = new ManagementScope(MSFT_NAMESPACE);
         /// <summary>
         /// Session of virtualization wmi classes
         /// </summary>
-        private static ManagementScope MSVM_SCOPE = new ManagementScope(MSVM_NAMESAPCE);
+        private static ManagementScope MSVM_SCOPE = new ManagementScope(MSVM_NAMESPACE);
         /// <summary>
         /// GETOPTION for wmi object's GET action
         /// </summary>
         private static ObjectGetOptions GETOPTION = new ObjectGetOptions(null, TimeSpan.FromSeconds(60), false);
 
         #region Constant
-        private const string MSFT_NAMESAPCE = @"\\.\root\microsoft\windows\storage";
-        private const string MSVM_NAMESAPCE = @"\\.\root\virtualization";
+        private const string MSFT_NAMESPACE = @"\\.\root\microsoft\windows\storage";
+        private const string MSVM_NAMESPACE = @"\\.\root\virtualization";
 
         private const string MSFT_PARTITION_CLASS_NAME = @"MSFT_PARTITION";
         private const string MSFT_PARTITIONTOVOLUME_CLASS_NAME = @"MSFT_PartitionToVolume";
@@ -51,7 +51,7 @@ namespace diskmgmt {
             try
             {
                 MSFT_SCOPE.Connect();
-                var instances = new ManagementClass(MSFT_NAMESAPCE, MSFT_PARTITION_CLASS_NAME, GETOPTION).GetInstances();
+                var instances = new ManagementClass(MSFT_NAMESPACE, MSFT_PARTITION_CLASS_NAME, GETOPTION).GetInstances();
                 foreach (var instance in instances)
                 {
                     // Each instance is rebuilt from its path string so the result is a bindable
@@ -77,7 +77,7 @@ namespace diskmgmt {
             try
             {
                 MSFT_SCOPE.Connect();
-                var instances = new ManagementClass(MSFT_NAMESAPCE, MSFT_PARTITIONTOVOLUME_CLASS_NAME, GETOPTION).GetInstances();
+                var instances = new ManagementClass(MSFT_NAMESPACE, MSFT_PARTITIONTOVOLUME_CLASS_NAME, GETOPTION).GetInstances();
                 foreach (ManagementBaseObject instance in instances)
                 {
                     // The association holds object paths as strings, so both ends are rebuilt as
@@ -174,7 +174,7 @@ namespace diskmgmt {
             try
             {
                 MSFT_SCOPE.Connect();
-                var instances = new ManagementClass(MSFT_NAMESAPCE, className, GETOPTION).GetInstances();
+                var instances = new ManagementClass(MSFT_NAMESPACE, className, GETOPTION).GetInstances();
                 foreach (var instance in instances)
                 {
                     disks.Add(new ManagementObject(instance.ToString()));

@@ -25,8 +25,7 @@ namespace diskmgmt
         {
             try
             {
-                bool ret = NativeWrapper.CommonNativeAPI.CleanDisk((ushort)diskNumber);
-                return ret;
+                return NativeWrapper.CommonNativeAPI.CleanDisk((ushort)diskNumber);
             }
             catch (Exception ex)
             {

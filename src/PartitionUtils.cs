@@ -142,8 +142,7 @@ namespace diskmgmt
             if (diskIndex < 0)
                 return null;
 
-            var parts = GetPartitionsOnDiskAsync(diskIndex).Result;
-            return parts;
+            return GetPartitionsOnDiskAsync(diskIndex).Result;
         }
 
         public static async Task<List<Partition>> GetPartitionsOnDiskAsync(int diskIndex)
@@ -271,7 +270,7 @@ namespace diskmgmt
                     ManagementBaseObject outParams = null;
                     UInt32 ret = part.Resize(argDesiredSizeInBytes, ref outParams);
 
-                    return ret == 0 ? true : false;
+                    return ret == 0;
                 }
             }
 
@@ -313,8 +312,7 @@ namespace diskmgmt
                     if (argPartitionPredicate(el))
                     {
                         // The Antecedent of a logical-disk-to-partition link is the partition.
-                        Win32_DiskPartition ret = new Win32_DiskPartition(el.Antecedent);
-                        return ret;
+                        return new Win32_DiskPartition(el.Antecedent);
                     }
                 }
             }
@@ -800,7 +798,7 @@ namespace diskmgmt
         /// </summary>
         private static async Task<Partition> CreateGPTPartitionAsync(uint diskIndex, UInt64 sizeInBytes, string typeGuid, bool argInitializeIfNotGpt = false, UInt64 offsetInBytes = 0)
         {
-            ManagementObject mo = WMI.GetDisk((uint)diskIndex);
+            ManagementObject mo = WMI.GetDisk(diskIndex);
             if (mo == null)
             {
                 LogWrapper.Logger.Error(string.Format("Target disk (disk index = {0}) not found.", diskIndex));
@@ -814,7 +812,7 @@ namespace diskmgmt
                 // initialized.
                 UInt16 disk_style = (UInt16)mo["PartitionStyle"];    //0:RAW, 1:MBR, 2:GPT
 
-                if (disk_style != 2)
+                if (disk_style != (UInt16)PartitionStyle.GPT)
                 {
                     LogWrapper.Logger.Info(string.Format("Target disk (style id = {0}) is not a type of GPT style.", disk_style));
 
@@ -826,7 +824,7 @@ namespace diskmgmt
                         if (s.Number == diskIndex)
                         {
                             ManagementBaseObject OutStatus = null;
-                            isSuccess = s.Initialize((ushort)2, ref OutStatus) == 0;   //Initialize type:2     "Specifies the partition style of the disk. The acceptable values for this parameter are: RAW, MBR, or GPT."
+                            isSuccess = s.Initialize((ushort)PartitionStyle.GPT, ref OutStatus) == 0;   //Initialize type:2     "Specifies the partition style of the disk. The acceptable values for this parameter are: RAW, MBR, or GPT."
 
                             if (isSuccess)
                             {
@@ -834,7 +832,7 @@ namespace diskmgmt
                             }
                             // The disk object is fetched again after Initialize so that
                             // CreatePartition sees the new partition style.
-                            mo = WMI.GetDisk((uint)diskIndex);
+                            mo = WMI.GetDisk(diskIndex);
                             break;
                         }
                     }
@@ -846,8 +844,7 @@ namespace diskmgmt
             }
 
 
-            var part = await WMI.CreatePartition(mo, sizeInBytes, typeGuid, offsetInBytes);
-            return part;
+            return await WMI.CreatePartition(mo, sizeInBytes, typeGuid, offsetInBytes);
         }
 
         /// <summary>
@@ -894,7 +891,7 @@ namespace diskmgmt
             return partList.OrderBy(e => e.DiskIndex).ThenBy(e => e.Offset).ToList();
         }
 
-        private static Microsoft.WMI.Storage.MSFT_Volume GetVolumeOfPartition(uint argDiskNumber, uint argPartitionNumber, MSFT_PartitionToVolume.PartitionToVolumeCollection argVolToPartitions)
+        private static MSFT_Volume GetVolumeOfPartition(uint argDiskNumber, uint argPartitionNumber, MSFT_PartitionToVolume.PartitionToVolumeCollection argVolToPartitions)
         {
 
             MSFT_Volume volumeOfPartition = null;

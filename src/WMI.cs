@@ -555,7 +555,7 @@ namespace diskmgmt {
                 {
                     using (ManagementBaseObject inParams = partitionObj.GetMethodParameters("AddAccessPath"))
                     {
-                        // 1 check if the dir is on a valid partition
+                        // check if the dir is on a valid partition
                         if (IsPathOnNTFSVolume(mountPath))
                         {
                             inParams["AccessPath"] = mountPath;
